@@ -341,8 +341,8 @@ public class PdfToImageConverter {
 
     string[] GenerateImages(ConversionOptions req) {
         // Output files are named from the hash code of the input stream object or path string. The
-        // tool names each page prefix-pagenumber plus the extension, and the search below matches
-        // that pattern.
+        // tool names each page prefix-pagenumber plus the extension, or prefix plus the extension
+        // for a one-page range (-singlefile), and the search below matches that pattern.
         var inputHashCode = (req.pdfInputStream != null) ? req.pdfInputStream.GetHashCode() : req.pdfFile.GetHashCode();
         var filePrefix = inputHashCode.ToString();
 
@@ -358,7 +358,8 @@ public class PdfToImageConverter {
             outputPath = Path.Combine(req.outputPath, filePrefix)
         };
         GenerateImageWithPoppler(procReq);
-        var outputFiles = Directory.GetFiles(req.outputPath, filePrefix + "-*" + req.imageFormat.Extension, SearchOption.TopDirectoryOnly);
+        var singleFile = req.firstPage != null && req.firstPage == req.lastPage;
+        var outputFiles = Directory.GetFiles(req.outputPath, filePrefix + (singleFile ? "" : "-*") + req.imageFormat.Extension, SearchOption.TopDirectoryOnly);
         // Ordered by file name as strings.
         Array.Sort(outputFiles);
 
@@ -516,13 +517,14 @@ public class PdfToImageConverter {
             } 
         } else {
             proc.WaitForExit();
-            return;
         }
 
-        // The parameterless WaitForExit also waits for asynchronously read redirected output to
-        // reach end of stream, which the timed overload does not.
+        // The parameterless WaitForExit also waits for asynchronously read redirected output
+        // (stderr) to reach end of stream, which the timed overload does not. Standard output is
+        // copied by the reader thread, which is joined so the caller's stream holds all of it.
         if (outputReader != null) {
             proc.WaitForExit(); 
+            outputReader.Join();
         }
     }
 
@@ -757,11 +759,11 @@ public class PdfToTextConverter {
             } 
         } else {
             proc.WaitForExit();
-            return;
         }
 
         if (outputReader != null) {
             proc.WaitForExit(); 
+            outputReader.Join();
         }
     }
 

@@ -27,5 +27,5 @@ public class ImageFormat {
 	/// <summary>
 	/// TIFF image format (supports multiple pages in a single file)
 	/// </summary>
-	public static readonly ImageFormat Tiff = new( "tiff", ".tiff" );
+	public static readonly ImageFormat Tiff = new( "tiff", ".tif" );
 }

@@ -504,7 +504,7 @@ namespace NReco.PdfRenderer {
 
             /// <summary>
             /// Takes the extension with or without its leading dot and in any case. An empty
-            /// extension, or any format other than png, jpg/jpeg or tiff, throws
+            /// extension, or any format other than png, jpg/jpeg or tif/tiff, throws
             /// NotSupportedException.
             /// </summary>
             internal System.Drawing.Imaging.ImageFormat GetImageFormat(string extension)
@@ -518,6 +518,7 @@ namespace NReco.PdfRenderer {
                     case "jpeg":
                     case "jpg":
                         return System.Drawing.Imaging.ImageFormat.Jpeg;
+                    case "tif":
                     case "tiff":
                         return System.Drawing.Imaging.ImageFormat.Tiff;
                     default:

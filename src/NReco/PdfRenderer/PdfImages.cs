@@ -318,6 +318,8 @@ namespace NReco.PdfRenderer {
 					copyStreamToProcessStream.Stop();
 				throw new Exception(String.Format("Poppler process exceeded execution timeout ({0}) and was aborted", ExecutionTimeout));
 			}
+			// The timed wait does not wait for the asynchronously read output to reach its end.
+			process.WaitForExit();
 		}
 
 		private void DoPostExecuteCheck(int exitCode, string consoleError) {

@@ -96,7 +96,7 @@ namespace NReco.PdfRenderer {
 				var handlers = new Dictionary<string, Action<string>>();
 				handlers["Pages"] = SetPages;
 				handlers["Tagged"] = SetTagged;
-				handlers["Javascript"] = SetJavascript;
+				handlers["JavaScript"] = SetJavascript;
 				handlers["Encrypted"] = SetEncrypted;
 				handlers["Optimized"] = SetOptimized;
 				handlers["PDF version"] = SetPdfVersion;
@@ -315,6 +315,8 @@ namespace NReco.PdfRenderer {
 					copyStreamToProcessStream.Stop();
 				throw new Exception(String.Format("Poppler process exceeded execution timeout ({0}) and was aborted", ExecutionTimeout));
 			}
+			// The timed wait does not wait for the asynchronously read output to reach its end.
+			process.WaitForExit();
 		}
 
 		private void DoPostExecuteCheck(int exitCode, string consoleError) {
