@@ -9,7 +9,7 @@ namespace NReco.PdfRenderer.Tests {
 
 		[Fact]
 		public void GetPdfImagesListDescribesEmbeddedImage() {
-			var pdfImages = new PdfImages();
+			var pdfImages = new PdfImages { ExecutionTimeout = TimeSpan.FromMinutes(1) };
 			using (var pdf = File.OpenRead(SamplePdf)) {
 				foreach (var list in new[] { pdfImages.GetPdfImagesList(SamplePdf), pdfImages.GetPdfImagesList(pdf) }) {
 					var image = Assert.Single(list);

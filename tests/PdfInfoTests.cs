@@ -8,7 +8,8 @@ namespace NReco.PdfRenderer.Tests {
 
 		[Fact]
 		public void GetPdfInfoReadsDocumentInformation() {
-			var pdfInfo = new PdfInfo();
+			// With a timeout the tool is waited for by the timed path, which must still read every line.
+			var pdfInfo = new PdfInfo { ExecutionTimeout = TimeSpan.FromMinutes(1) };
 			using (var pdf = File.OpenRead(SamplePdf)) {
 				foreach (var info in new[] { pdfInfo.GetPdfInfo(SamplePdf), pdfInfo.GetPdfInfo(pdf) }) {
 					Assert.Equal(2, info.Pages);

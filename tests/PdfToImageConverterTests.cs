@@ -14,7 +14,7 @@ namespace NReco.PdfRenderer.Tests {
 			using (var image = new PdfToImageConverter { Dpi = 72 }.GenerateImage(SamplePdf, 1))
 				Assert.Equal(new Size(612, 792), image.Size);
 			using (var pdf = File.OpenRead(SamplePdf))
-			using (var image = new PdfToImageConverter { ScaleTo = 150 }.GenerateImage(pdf, 2))
+			using (var image = new PdfToImageConverter { ScaleTo = 150, ExecutionTimeout = TimeSpan.FromMinutes(1) }.GenerateImage(pdf, 2))
 				Assert.Equal(new Size(150, 100), image.Size);
 		}
 
