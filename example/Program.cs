@@ -12,9 +12,8 @@ class Program {
 			Console.Error.WriteLine("Usage: Example.exe file.pdf outputDir");
 			Environment.Exit(1);
 		}
-		// The tools run in the parent of their folder, so relative paths are made absolute here.
-		var pdfFile = Path.GetFullPath(args[0]);
-		var outputDir = Path.GetFullPath(args[1]);
+		var pdfFile = args[0];
+		var outputDir = args[1];
 
 		var info = new PdfInfo().GetPdfInfo(pdfFile);
 		Console.WriteLine("Pages: {0}", info.Pages);

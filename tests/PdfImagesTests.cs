@@ -16,6 +16,10 @@ namespace NReco.PdfRenderer.Tests {
 					Assert.Equal((2, 4, 2, "rgb", 57L), (image.Page, image.Width, image.Height, image.Color, image.Size));
 				}
 			}
+			// Rows arriving after the timed wait were lost in a few calls out of a hundred.
+			for (int i = 0; i < 300; i++)
+				Assert.Single(pdfImages.GetPdfImagesList(SamplePdf));
+			Assert.Single(InOutDir(() => pdfImages.GetPdfImagesList("sample.pdf")));
 		}
 
 		[Fact]

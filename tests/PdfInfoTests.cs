@@ -18,6 +18,10 @@ namespace NReco.PdfRenderer.Tests {
 					Assert.Equal(PdfInfo.PdfPageFormatType.Letter, info.PageSize.PageFormat);
 				}
 			}
+			// Lines arriving after the timed wait were lost in a few calls out of a hundred.
+			for (int i = 0; i < 300; i++)
+				Assert.Equal("1.4", pdfInfo.GetPdfInfo(SamplePdf).PdfVersion);
+			Assert.Equal(2, InOutDir(() => pdfInfo.GetPdfInfo("sample.pdf")).Pages);
 		}
 
 		[Fact]

@@ -16,6 +16,8 @@ namespace NReco.PdfRenderer.Tests {
 			using (var pdf = File.OpenRead(SamplePdf))
 			using (var image = new PdfToImageConverter { ScaleTo = 150, ExecutionTimeout = TimeSpan.FromMinutes(1) }.GenerateImage(pdf, 2))
 				Assert.Equal(new Size(150, 100), image.Size);
+			using (var image = InOutDir(() => new PdfToImageConverter { Dpi = 72 }.GenerateImage("sample.pdf", 1)))
+				Assert.Equal(new Size(612, 792), image.Size);
 		}
 
 		[Fact]

@@ -11,6 +11,7 @@ namespace NReco.PdfRenderer.Tests {
 			Assert.Equal("First page text\n\n\fSecond page\n\n\f", converter.GenerateText(SamplePdf));
 			using (var pdf = File.OpenRead(SamplePdf))
 				Assert.Equal("First page text\n\n\fSecond page\n\n\f", converter.GenerateText(pdf));
+			Assert.Equal("First page text\n\n\fSecond page\n\n\f", InOutDir(() => converter.GenerateText("sample.pdf")));
 		}
 
 		[Fact]

@@ -24,6 +24,20 @@ namespace NReco.PdfRenderer.Tests {
 			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
 		}
 
+		/// <summary>
+		/// Runs call with OutDir, holding a copy of sample.pdf, as the current directory, for a relative path.
+		/// </summary>
+		protected T InOutDir<T>(Func<T> call) {
+			File.Copy(SamplePdf, Path.Combine(OutDir, "sample.pdf"));
+			var current = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = OutDir;
+			try {
+				return call();
+			} finally {
+				Environment.CurrentDirectory = current;
+			}
+		}
+
 		public void Dispose() {
 			Directory.Delete(OutDir, true);
 		}

@@ -57,6 +57,7 @@ class StreamPump {
 				// don't ignore exceptions that may represent something important
 				// communicate the exception to the main thread
 				writeException = ex;
+				process.StandardInput.Close();
 				return;
 			}
 		}

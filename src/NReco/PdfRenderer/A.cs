@@ -428,10 +428,9 @@ public class PdfToImageConverter {
 			var procStartInfo = new ProcessStartInfo(toolFullName, sb.ToString());
 			procStartInfo.CreateNoWindow = true;
             procStartInfo.UseShellExecute = false;
-			// GetDirectoryName of ToolPath is its parent, so "C:\app\PdfRenderer" gives "C:\app";
-			// relative paths in the arguments are resolved by the tool against that folder, not
-			// against this process's current directory.
-			procStartInfo.WorkingDirectory = Path.GetDirectoryName(ToolPath);
+			// Relative paths in the arguments are resolved by the tool against this process's
+			// current directory, as they are by the directory and file calls here.
+			procStartInfo.WorkingDirectory = Directory.GetCurrentDirectory();
 			// Standard input and output are redirected only when used. Stderr is always read so a
 			// failure has a message.
 			procStartInfo.RedirectStandardInput = (commandReq.pdfInputStream != null);
@@ -513,7 +512,6 @@ public class PdfToImageConverter {
                     }
                     throw new PdfToImageException(-2, String.Format("Poppler process exceeded execution timeout ({0}) and was aborted", ExecutionTimeout));
                 }
-                return; // 'force to kill' case we don't need to wait for reader
             } 
         } else {
             proc.WaitForExit();
@@ -701,9 +699,9 @@ public class PdfToTextConverter {
 			var procStartInfo = new ProcessStartInfo(toolFullName, sb.ToString());
 			procStartInfo.CreateNoWindow = true;
             procStartInfo.UseShellExecute = false;
-			// The parent of ToolPath, as in the image converter; relative paths resolve against
+			// The current directory, as in the image converter; relative paths resolve against
 			// it.
-			procStartInfo.WorkingDirectory = Path.GetDirectoryName(ToolPath);
+			procStartInfo.WorkingDirectory = Directory.GetCurrentDirectory();
 			procStartInfo.RedirectStandardInput = (inputPdfStream != null);
 			procStartInfo.RedirectStandardOutput = true;
             procStartInfo.RedirectStandardError = true;
@@ -755,7 +753,6 @@ public class PdfToTextConverter {
                     // code -2.
                     throw new PdfToImageException(-2, String.Format("Poppler process exceeded execution timeout ({0}) and was aborted", ExecutionTimeout));
                 }
-                return; // 'force to kill' case we don't need to wait for reader
             } 
         } else {
             proc.WaitForExit();

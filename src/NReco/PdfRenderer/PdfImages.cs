@@ -259,7 +259,7 @@ namespace NReco.PdfRenderer {
 				var process = Process.Start(new ProcessStartInfo(toolExePath, toolArgs.ToString()) {
 					CreateNoWindow = true,
 					UseShellExecute = false,
-					WorkingDirectory = Path.GetDirectoryName(ToolPath),
+					WorkingDirectory = Directory.GetCurrentDirectory(),
 					RedirectStandardInput = (inputFileStream!=null),
 					RedirectStandardOutput = true,
 					RedirectStandardError = true

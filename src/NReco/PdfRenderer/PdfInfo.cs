@@ -202,7 +202,7 @@ namespace NReco.PdfRenderer {
 						return PdfPageFormatType.A5;
 					case "729 x 1032 pts (B4)":
 						return PdfPageFormatType.B4;
-					case "516 x 729 pts (B4)":
+					case "516 x 729 pts (B5)":
 						return PdfPageFormatType.B5;
 					default:
 						return PdfPageFormatType.Unknown;
@@ -257,7 +257,7 @@ namespace NReco.PdfRenderer {
 				var process = Process.Start(new ProcessStartInfo(toolExePath, args.ToString()) {
 					CreateNoWindow = true,
 					UseShellExecute = false,
-					WorkingDirectory = Path.GetDirectoryName(ToolPath),
+					WorkingDirectory = Directory.GetCurrentDirectory(),
 					RedirectStandardInput = (inputFileStream!=null),
 					RedirectStandardOutput = true,
 					RedirectStandardError = true
